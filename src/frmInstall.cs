@@ -27,9 +27,9 @@ namespace Escort.DriverInstall
 
             try
             {
-                // This tests the bitness of the running process, not of Windows, so a 32-bit
-                // process on 64-bit Windows picks the x86 dpinst.
-                if (IntPtr.Size == 8)
+                // This tests the bitness of Windows, not of the running process, because the x86
+                // dpinst refuses to run on 64-bit Windows.
+                if (Environment.Is64BitOperatingSystem)
                 {
                     // m_strExecFile must be set before INSTALLPath is read, because INSTALLPath
                     // combines it with the folder.
@@ -71,11 +71,12 @@ namespace Escort.DriverInstall
                 File.WriteAllBytes(Path.Combine(strEscortBoot_amd64Path, "WdfCoInstaller01009.dll"), Resources.amd64_WdfCoInstaller01009);
                 File.WriteAllBytes(Path.Combine(strEscortBoot_amd64Path, "winusbcoinstaller2.dll"), Resources.amd64_winusbcoinstaller2);
                 File.WriteAllBytes(Path.Combine(strEscortBoot_amd64Path, "WUDFUpdate_01009.dll"), Resources.amd64_WUDFUpdate_01009);
+                m_bExtracted = true;
             }
             catch (Exception ex)
             {
-                // The failure is logged and shown but not rethrown, so Main still goes on to Run
-                // and Clean.
+                // The failure is logged and shown but not rethrown, so Main still goes on to Run,
+                // which then calls no dpinst, and Clean.
                 WriteLine("INSTALL ERROR: " + ex.Message);
                 WriteLine(ex);
 
@@ -84,11 +85,13 @@ namespace Escort.DriverInstall
         }
 
         /// <summary>
-        /// 0 installs, any value above 0 uninstalls, and a negative value does nothing. Each
-        /// package is handled in enum order.
+        /// 0 installs, any value above 0 uninstalls, and a negative value does nothing, as does
+        /// any value after a failed extraction. Each package is handled in enum order.
         /// </summary>
         public void Run(int InstallType)
         {
+            if (!m_bExtracted)
+                return;
             string strFileName = string.Empty;
             foreach (string strENUMName in Enum.GetNames(typeof(INF_TYPES)))
             {
@@ -232,12 +235,13 @@ namespace Escort.DriverInstall
         #region Private Properties
 
         private static string m_strExecFile;
+        private bool m_bExtracted;
 
         private static bool LegacyOS
         {
             get
             {
-                // Only Win32NT with major version 6 clears this flag. Every other platform or
+                // Win32NT with major version 6 or above clears this flag. Every other platform or
                 // version keeps the legacy value.
                 bool bIsLegacy = true;
 
@@ -258,6 +262,7 @@ namespace Escort.DriverInstall
                             bIsLegacy = true;
                             break;
                         case 6:
+                        default:
                             bIsLegacy = false;
                             break;
                     }
