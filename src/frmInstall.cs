@@ -92,17 +92,14 @@ namespace Escort.DriverInstall
         {
             if (!m_bExtracted)
                 return;
-            string strFileName = string.Empty;
             foreach (string strENUMName in Enum.GetNames(typeof(INF_TYPES)))
             {
-                strFileName = strENUMName + ".inf";
                 // This must match the path the constructor wrote, for example
                 // C:\ESCORT\DriverInstallation\EscortBoot\EscortBoot.inf.
-                string strInfPath = InstallDirectory + "\\" + strENUMName + "\\" + strFileName;
+                string strInfPath = InstallDirectory + "\\" + strENUMName + "\\" + strENUMName + ".inf";
                 if (InstallType == (int)INSTALL_TYPE.INSTALL)
                 {
-                    string arg = ArgInstallDriver(strInfPath);
-                    RunCommand(arg);
+                    RunCommand(ArgInstallDriver(strInfPath));
                 }
                 else if (InstallType > (int)INSTALL_TYPE.INSTALL)
                 {
